@@ -20,7 +20,7 @@ public class TerrainGenerator
 			quadrantTerrain.Cuadrant = c;
 			var xSum = c == 1 || c == 3 ? quadTerrainSize : 0;
 			var zSum = c == 2 || c == 3 ? quadTerrainSize : 0;
-			var objType = c == 0 || c == 3 ? TerrainObjType.Dirt : TerrainObjType.Tilled;
+			var objType = c == 0 || c == 3 ? TerrainObjType.Dirt : TerrainObjType.Grass;
 			for (var x = 0; x < quadTerrainSize; x++)
 			{
 				for (var z = 0; z < quadTerrainSize; z++)
