@@ -35,7 +35,8 @@ public class ENetMultiplayerPeer : MultiplayerPeer
 	internal int UniqueId;
 	internal bool IsServer;
 
-	public ENetConnection Host { get; } = new();
+	/// <summary>Null until CreateServer or CreateClient makes it, as in Godot.</summary>
+	public ENetConnection Host { get; private set; }
 
 	public Error CreateServer(int port)
 	{
@@ -46,8 +47,10 @@ public class ENetMultiplayerPeer : MultiplayerPeer
 		}
 		catch (SocketException)
 		{
+			GD.PrintErr($"ERROR: Cannot create a server on port {port}.");
 			return Error.CantCreate;
 		}
+		Host = new();
 		UniqueId = 1;
 		IsServer = true;
 		Background(() =>
@@ -64,6 +67,7 @@ public class ENetMultiplayerPeer : MultiplayerPeer
 	public Error CreateClient(string address, int port)
 	{
 		UniqueId = Random.Shared.Next(2, int.MaxValue);
+		Host = new();
 		try
 		{
 			var client = new TcpClient(address, port);

@@ -91,9 +91,9 @@ public class Node : GodotObject
 		}
 	}
 
-	internal void RemoveChild(Node node)
+	public void RemoveChild(Node node)
 	{
-		if (Tree != null)
+		if (node.Tree != null)
 			node.Exit();
 		Children.Remove(node);
 		node._parent = null;

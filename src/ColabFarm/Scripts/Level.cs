@@ -14,7 +14,7 @@ public partial class Level : Node
 	public override void _EnterTree()
 	{
 		// GameStateManager.Instance is attached under this node each time the level enters the
-		// tree.
+		// tree, and detached when it exits, so the singleton outlives the level.
 		AddChild(GameStateManager.Instance);
 	}
 
@@ -22,6 +22,7 @@ public partial class Level : Node
 	{
 		Multiplayer.PeerConnected -= AddPlayer;
 		Multiplayer.PeerDisconnected -= RemovePlayer;
+		RemoveChild(GameStateManager.Instance);
 
 		PlayerSpawner.Spawned -= PlayerSpawned;
 		PlayerSpawner.Despawned -= PlayerDespawned;
@@ -36,8 +37,9 @@ public partial class Level : Node
 
 		GD.Print($"Authority: {GetMultiplayerAuthority()}");
 
-		// Only the server adds and removes players; clients get them through the spawner.
-		if (!Multiplayer.IsServer())
+		// Only the server adds and removes players; clients get them through the spawner, and the
+		// editor, where this tool script also runs, adds none.
+		if (Engine.IsEditorHint() || !Multiplayer.IsServer())
 			return;
 
 		Multiplayer.PeerConnected += AddPlayer;

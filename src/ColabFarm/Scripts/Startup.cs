@@ -26,7 +26,8 @@ public partial class Startup : Node
     {
         GD.Print("Hostmode");
         ENetMultiplayerPeer peer = new ENetMultiplayerPeer();
-        peer.CreateServer(PORT);
+        if (peer.CreateServer(PORT) != Error.Ok)
+            return;
         peer.Host.Compress(ENetConnection.CompressionMode.RangeCoder);
         Multiplayer.MultiplayerPeer = peer;
         StartGame();
