@@ -11,10 +11,10 @@ namespace ColabFarm.Scripts
 		private float vv;
 		private Vector3 hdir = Vector3.Back;
 		private float hspeed = 0;
-		private float walkSpwed = 300;
-		private float gRAVITY = -9.8f;
-		private float jUMPVELOCITY = 3;
-		private static Vector3 gROUNDVECTOR = Vector3.Up;
+		private float walkSpeed = 300;
+		private float gravity = -9.8f;
+		private float jumpVelocity = 3;
+		private static Vector3 groundVector = Vector3.Up;
 		private Camera3D cam;
 		private int frame = 0;
 
@@ -36,10 +36,10 @@ namespace ColabFarm.Scripts
 			// Only the owning peer simulates; others follow SyncPosition.
 			if (GetMultiplayerAuthority() == Multiplayer.GetUniqueId())
 			{
-				vv = (float)delta * gRAVITY;
+				vv = (float)delta * gravity;
 				hv = new Vector3(velocity.X, velocity.Y, velocity.Z);
 				// Per-frame step, e.g. 300 * 1/60 s gives 5.
-				hspeed = walkSpwed * (float)delta;
+				hspeed = walkSpeed * (float)delta;
 
 				var inputDirection = PlayerInput.InputDirection;
 
@@ -49,7 +49,7 @@ namespace ColabFarm.Scripts
 				{
 					// The object is placed only on a jump from the floor, at the body the ray
 					// hits, using that body's "Id" metadata.
-					vv += jUMPVELOCITY;
+					vv += jumpVelocity;
 					if (RayCaster.IsColliding())
 					{
 						var id = (int)((StaticBody3D)RayCaster.GetCollider()).GetMeta("Id");
