@@ -1,5 +1,6 @@
 using Godot;
 using ColabFarm.Lib;
+using ColabFarm.Lib.Model;
 
 namespace ColabFarm.Scripts
 {
@@ -53,7 +54,7 @@ namespace ColabFarm.Scripts
 					if (RayCaster.IsColliding())
 					{
 						var id = (int)((StaticBody3D)RayCaster.GetCollider()).GetMeta("Id");
-						GameStateManager.Instance.CallPlaceObjRpc(id, 3);
+						GameStateManager.Instance.CallPlaceObjRpc(id, (int)TerrainObjType.Tree);
 					}
 				}
 				// Cleared every frame so one press gives at most one jump.
