@@ -31,7 +31,7 @@ public partial class GameStateManager : Node
 			{
 				TerrainUpdater = value;
 			}
-			CallDeferred(nameof(InovokeOnTerrainContainerChanged));
+			CallDeferred(nameof(InvokeOnTerrainContainerChanged));
 		}
 	}
 
@@ -58,7 +58,7 @@ public partial class GameStateManager : Node
 				}
 				else
 				{
-					CallDeferred(nameof(InovokeOnTerrainContainerChanged));
+					CallDeferred(nameof(InvokeOnTerrainContainerChanged));
 				}
 			}
 		}
@@ -105,7 +105,7 @@ public partial class GameStateManager : Node
 	{
 	}
 
-	private void InovokeOnTerrainContainerChanged()
+	private void InvokeOnTerrainContainerChanged()
 	{
 		OnTerrainContainerChanged?.Invoke(_container, FullTerrain);
 	}
