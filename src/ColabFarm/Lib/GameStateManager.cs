@@ -133,10 +133,10 @@ public partial class GameStateManager : Node
 	{
 		if (Multiplayer.IsServer())
 		{
-			var secondCoun = FullTerrain.FullTerrainInfo.Keys.Max();
-			if (NumberOfCuadrants != secondCoun)
+			var highestCuadrant = FullTerrain.FullTerrainInfo.Keys.Max();
+			if (NumberOfCuadrants != highestCuadrant)
 			{
-				NumberOfCuadrants = secondCoun;
+				NumberOfCuadrants = highestCuadrant;
 			}
 		}
 	}
