@@ -57,7 +57,7 @@ public partial class TerrainDraw : Node3D
 		{
 			// Only the local player's surroundings are drawn; with no local player, only colliders
 			// are updated.
-			LocalTerrainManager.Redraw(TerrainGenerator.GetTerrain(player.GlobalPosition, terrainsToAdd, (float)MaxViewRadius).ToList());
+			LocalTerrainManager.Redraw(TerrainGenerator.GetTerrain(player.GlobalPosition, terrainsToAdd, MaxViewRadius).ToList());
 		}
 		LocalTerrainManager.UpdateColliderPosition(terrainsToAdd);
 	}

@@ -56,7 +56,7 @@ public class TerrainManager : IDisposable
 		// Colliders past the list's end keep their earlier position and Id.
 		foreach (var f in terrain)
 		{
-			var transform = Transform3D.Identity.Translated(new Vector3((float)f.X, (float)f.Y, (float)f.Z));
+			var transform = Transform3D.Identity.Translated(new Vector3(f.X, f.Y, f.Z));
 			_colliderBuffer[index].Transform = transform;
 			_colliderBuffer[index].SetPhysicsProcess(true);
             _colliderBuffer[index].SetMeta("Id", f.Id);
@@ -135,7 +135,7 @@ public class TerrainManager : IDisposable
         int index = 0;
         foreach (var f in terrain)
         {
-		    var transform = Transform3D.Identity.Translated(new Vector3((float)f.X, (float)f.Y, (float)f.Z));
+		    var transform = Transform3D.Identity.Translated(new Vector3(f.X, f.Y, f.Z));
             multimesh.SetInstanceTransform(index, transform);
 			index++;
         }
@@ -149,7 +149,7 @@ public class TerrainManager : IDisposable
         foreach (var t in trees)
         {
             // Raised by half a unit, the half-height of the 1-unit-tall ground collider box.
-            var transform = Transform3D.Identity.Translated(new Vector3((float)t.X, (float)t.Y + 0.5f, (float)t.Z));
+            var transform = Transform3D.Identity.Translated(new Vector3(t.X, t.Y + 0.5f, t.Z));
             multimesh.SetInstanceTransform(index, transform);
             index++;
         }
