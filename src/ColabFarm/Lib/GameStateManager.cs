@@ -114,8 +114,7 @@ public partial class GameStateManager : Node
 	{
 		if (Multiplayer.IsServer() && FullTerrain == null)
 		{
-			var fullTerrainGenerator = new TerrainGenerator();
-			FullTerrain = fullTerrainGenerator.GetTerrain();
+			FullTerrain = new TerrainGenerator().GetTerrain();
 			TerrainInfoContainer firstCuadrantInfo = FullTerrain.FullTerrainInfo[lastPlayerCuadrant];
 			TerrainBinary = TerrainInfoContainer.Encode(firstCuadrantInfo);
 		}

@@ -101,7 +101,6 @@ public partial class Level : Node
 		// The node is named after the peer id so RemovePlayer can find it by that id.
 		character.Name = $"{character.PlayerID}";
 		// Every player, host or client, starts at (1, 2, 0) relative to the Players node.
-		Transform3D newTransform = Transform3D.Identity.Translated(new Vector3(1f, 2f, 0f));
-		character.Transform = newTransform;
+		character.Transform = Transform3D.Identity.Translated(new Vector3(1f, 2f, 0f));
 	}
 }
